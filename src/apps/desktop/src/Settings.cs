@@ -26,7 +26,7 @@ internal static class Settings {
     set {
       using RegistryKey run = Registry.CurrentUser.CreateSubKey( RunKey )!;
       if ( value )
-        run.SetValue( "PRIVARIA", "\"" + Environment.ProcessPath + "\" --hidden" );
+        run.SetValue( "PRIVARIA", "\"" + Application.ExecutablePath + "\" --hidden" );
       else
         run.DeleteValue( "PRIVARIA", false );
     }

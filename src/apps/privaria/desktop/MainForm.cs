@@ -84,7 +84,7 @@ h1{font-size:22px;margin:0 0 8px}p{margin:0 0 6px;color:#5a5b5d}footer{position:
     private void LoadBounds()
     {
         var parts = Settings.Get("Fenetre")?.Split(',');
-        if (parts is { Length: 5 } && parts[..4].All(s => int.TryParse(s, out _)))
+        if (parts is { Length: 5 } && parts.Take(4).All(s => int.TryParse(s, out _)))
         {
             var r = new Rectangle(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]), int.Parse(parts[3]));
             if (Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(r)))
