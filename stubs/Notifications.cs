@@ -178,11 +178,11 @@ namespace Microsoft.Toolkit.Uwp.Notifications
             var y = 8;
             foreach (var text in texts)
             {
-                var label = new Button { Text = text, Location = new Point(10, y), Size = new Size(330, 34), FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft };
+                var label = new Button { Text = text, Location = new Point(10, y), Size = new Size(330, 44), FlatStyle = FlatStyle.Flat, TextAlign = ContentAlignment.MiddleLeft };
                 label.FlatAppearance.BorderSize = 0;
                 label.Click += (_, _) => Open(arguments);
                 Controls.Add(label);
-                y += 36;
+                y += 46;
             }
             var x = 10;
             foreach (var b in buttons)

@@ -65,27 +65,18 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
+        public bool IsStatusBarEnabled { get; set; }
+        public bool AreDevToolsEnabled { get; set; }
+        public bool AreDefaultContextMenusEnabled { get; set; }
+        public bool IsZoomControlEnabled { get; set; }
         public string UserAgent { get; set; } = "Mozilla/5.0 (X11; Linux x86_64) WebView2-Stub";
-    }
-
-    public class CoreWebView2Cookie
-    {
-        internal CoreWebView2Cookie(Cookie cookie) { Name = cookie.Name; Value = cookie.Value; }
-        public string Name { get; }
-        public string Value { get; }
     }
 
     public class CoreWebView2CookieManager
     {
-        private readonly CookieContainer jar;
-        internal CoreWebView2CookieManager(CookieContainer jar) { this.jar = jar; }
+        internal readonly CookieContainer Jar = new();
 
-        public Task<List<CoreWebView2Cookie>> GetCookiesAsync(string uri) =>
-            Task.FromResult(jar.GetCookies(new Uri(uri)).Cast<Cookie>().Select(c => new CoreWebView2Cookie(c)).ToList());
+        public Task<List<Cookie>> GetCookiesAsync(string uri) => Task.FromResult(Jar.GetCookies(new Uri(uri)).Cast<Cookie>().ToList());
     }
 
     public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, OperationCanceled }
@@ -129,19 +120,17 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private readonly WebView2.WinForms.WebView2 view;
-        private readonly CookieContainer jar = new();
         private readonly HttpClient http;
 
         internal CoreWebView2(WebView2.WinForms.WebView2 view)
         {
             this.view = view;
-            http = new HttpClient(new HttpClientHandler { CookieContainer = jar });
-            CookieManager = new CoreWebView2CookieManager(jar);
+            http = new HttpClient(new HttpClientHandler { CookieContainer = CookieManager.Jar });
         }
 
         internal string Source { get; private set; } = "about:blank";
         public CoreWebView2Settings Settings { get; } = new();
-        public CoreWebView2CookieManager CookieManager { get; }
+        public CoreWebView2CookieManager CookieManager { get; } = new();
         public string DocumentTitle { get; private set; } = "";
 
         public event EventHandler<object>? DocumentTitleChanged;

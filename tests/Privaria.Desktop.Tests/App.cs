@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Sockets;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
@@ -11,25 +12,19 @@ namespace Privaria.Desktop.Tests;
 /// <summary>Le portail stand-in et PRIVARIA, lancés comme un utilisateur les lance ; les tests regardent par les fenêtres.</summary>
 public sealed class App : IDisposable
 {
-    public readonly int Port = ((Func<int>)(() =>
-    {
-        var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        try { return ((System.Net.IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
-    }))();
-    private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+    public readonly int Port = ((Func<TcpListener, int>)(l => { l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }))(new(IPAddress.Loopback, 0));
     private Process? portal;
     private Thread? ui;
 
     public App()
     {
-        // Rien ne sort de cette machine : https (l'adresse de production) passe par un port local fermé, http par le portail stand-in.
+        // Rien ne sort de la machine : https (l'adresse de production) va vers un port local fermé, http vers le portail stand-in.
         Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:9");
         Environment.SetEnvironmentVariable("http_proxy", Home);
         Environment.SetEnvironmentVariable("no_proxy", "127.0.0.1");
-        // Premier lancement : ni préférences ni entrée Run, et l'exe .old d'une mise à jour à supprimer.
+        // Premier lancement : ni préférences ni entrée Run, et le .old d'une mise à jour à supprimer.
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\PRIVARIA", false);
-        using (var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) run.DeleteValue("PRIVARIA", false);
+        Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")!.DeleteValue("PRIVARIA", false);
         File.WriteAllText(Application.ExecutablePath + ".old", "");
         StartPortal();
         Start($"--url={Home}");
@@ -41,28 +36,26 @@ public sealed class App : IDisposable
     public void StartPortal(params string[] args)
     {
         StopPortal();
-        var script = Path.Combine(Root, "stubs", "portal.py");
-        portal = Process.Start(new ProcessStartInfo("python3", string.Join(" ", new[] { script, "--port", Port.ToString() }.Concat(args).Select(a => $"\"{a}\"")))
-        { UseShellExecute = false });
-        Until(() => { try { using var c = new TcpClient("127.0.0.1", Port); return true; } catch (SocketException) { return false; } });
+        var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/portal.py");
+        portal = Process.Start("python3", string.Join(" ", new[] { script, "--port", $"{Port}" }.Concat(args).Select(a => $"\"{a}\"")));
+        Until(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } });
     }
 
     public void StopPortal()
     {
-        if (portal is not { HasExited: false }) return;
-        portal.Kill();
-        portal.WaitForExit();
+        portal?.Kill();
+        portal?.WaitForExit();
+        portal = null;
     }
 
-    /// <summary>Lance Program.Main sur son propre fil, après avoir quitté l'instance précédente.</summary>
+    /// <summary>Quitte l'instance lancée, puis Program.Main sur son propre fil.</summary>
     public void Start(params string[] args)
     {
         Quit();
         var before = Program.Window;
         ui = new Thread(() => typeof(MainForm).Assembly.EntryPoint!.Invoke(null, new object[] { args }));
-        ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
-        Until(() => Program.Window != before && Program.Window!.IsHandleCreated);
+        Until(() => Program.Window != before && Window.IsHandleCreated);
     }
 
     private void Quit()
@@ -89,8 +82,7 @@ public sealed class App : IDisposable
     public List<Form> Toasts(params string[] texts) => On(() => Application.OpenForms.Cast<Form>()
         .Where(f => f != Window && texts.All(t => f.Controls.Cast<Control>().Any(c => c.Text == t))).ToList());
 
-    public void Click(string text) => On(() => Application.OpenForms.Cast<Form>().Where(f => f != Window)
-        .SelectMany(f => f.Controls.OfType<Button>()).First(b => b.Text == text).PerformClick());
+    public void Click(string text) => On(() => Toasts(text).SelectMany(f => f.Controls.OfType<Button>()).First(b => b.Text == text).PerformClick());
 
     public void Dispose()
     {
@@ -99,7 +91,7 @@ public sealed class App : IDisposable
     }
 }
 
-/// <summary>Ordre alphabétique des tests : chaque Program.Main ajoute un gestionnaire OnActivated, ceux qui relancent l'application passent donc en dernier.</summary>
+/// <summary>Chaque Program.Main ajoute un gestionnaire OnActivated : les tests suivent l'ordre de leur nom, ceux qui relancent l'application en dernier.</summary>
 public sealed class ByName : ITestCaseOrderer
 {
     public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase => testCases.OrderBy(t => t.TestMethod.Method.Name);
