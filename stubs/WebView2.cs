@@ -128,7 +128,7 @@ namespace Microsoft.Web.WebView2.Core
             http = new HttpClient(new HttpClientHandler { CookieContainer = CookieManager.Jar });
         }
 
-        internal string Source { get; private set; } = "about:blank";
+        public string Source { get; private set; } = "about:blank";
         public CoreWebView2Settings Settings { get; } = new();
         public CoreWebView2CookieManager CookieManager { get; } = new();
         public string DocumentTitle { get; private set; } = "";
@@ -181,6 +181,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             Source = "about:blank";
             view.ShowPage(html);
+            view.BeginInvoke(() => Completed(true, CoreWebView2WebErrorStatus.Unknown));
         }
 
         public Task<string> ExecuteScriptAsync(string script)

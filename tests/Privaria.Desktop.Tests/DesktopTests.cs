@@ -131,10 +131,13 @@ public sealed class DesktopTests : IClassFixture<App>
     }
 
     [Fact]
-    public void K_WithoutThePortalTheOfflinePageShows()
+    public void K_WithoutThePortalTheOfflinePageShowsUntilItComesBack()
     {
         app.StopPortal();
         app.Start($"--url={app.Home}");
         app.Until(() => app.Page.Contains("Première connexion nécessaire"));
+        // Le portail revient : l'application réessaie seule.
+        app.StartPortal();
+        app.Until(() => app.On(() => app.Window.Text) == Title);
     }
 }

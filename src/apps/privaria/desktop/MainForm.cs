@@ -152,7 +152,8 @@ h1{font-size:22px;margin:0 0 8px}p{margin:0 0 6px;color:#5a5b5d}footer{position:
         core.NavigationCompleted += (_, e) =>
         {
             CloseSplash();
-            if (e.IsSuccess) { waitingFirstLoad = false; retry.Stop(); Background(!Visible || WindowState == FormWindowState.Minimized); return; }
+            // la page hors connexion (about:blank) n'arrête pas les essais
+            if (e.IsSuccess) { if (core.Source.StartsWith("http")) { waitingFirstLoad = false; retry.Stop(); } Background(!Visible || WindowState == FormWindowState.Minimized); return; }
             if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             waitingFirstLoad = true;
             core.NavigateToString(Offline);
