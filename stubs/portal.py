@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in du portail PRIVARIA (application web et API), qui n'est pas dans ce dépôt : la page, les actions des
 notifications et la version publiée de l'application de bureau. Bibliothèque standard seulement, sur 127.0.0.1.
-python3 stubs/portal.py [--port 8080] [--release VERSION FILE]"""
+python3 stubs/portal.py [--port 8080] [--release VERSION FILE] [--url URL] (adresse du téléchargement annoncée)"""
 import argparse, html, json, os, re, secrets
 from http.cookies import SimpleCookie
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -10,6 +10,7 @@ from urllib.parse import urlsplit
 parser = argparse.ArgumentParser()
 parser.add_argument("--port", type=int, default=8080)
 parser.add_argument("--release", nargs=2, metavar=("VERSION", "FILE"))
+parser.add_argument("--url")
 args = parser.parse_args()
 download = "/downloads/" + os.path.basename(args.release[1]) if args.release else None
 sessions, acted = set(), set()
@@ -42,7 +43,7 @@ class Portal(BaseHTTPRequestHandler):
                     f"<body><h1>PRIVARIA</h1><p>Vos demandes et notifications.</p><p>Adresse : {html.escape(self.path)}</p></body></html>")
             self.reply(200, page, "text/html; charset=utf-8", cookie)
         elif download and path == "/api/desktop/version":
-            self.reply(200, {"version": args.release[0], "url": download})
+            self.reply(200, {"version": args.release[0], "url": args.url or download})
         elif download and path == download:
             with open(args.release[1], "rb") as f:
                 self.reply(200, f.read(), "application/octet-stream")

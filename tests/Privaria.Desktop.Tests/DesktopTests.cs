@@ -87,12 +87,14 @@ public sealed class DesktopTests : IClassFixture<App>
     }
 
     [Fact]
-    public async Task G_CheckReturnsOnlyANewerRelease()
+    public async Task G_CheckReturnsOnlyANewerReleaseFromThePortal()
     {
         var file = typeof(App).Assembly.Location;
         app.StartPortal("--release", "1.1.0", file);
         var release = await Updater.Check(new Uri(app.Home));
         Assert.Equal(("1.1.0", "/downloads/" + Path.GetFileName(file)), (release?.Version, release?.Url));
+        app.StartPortal("--release", "1.1.0", file, "--url", "http://ailleurs.example/privaria.exe");
+        Assert.Null(await Updater.Check(new Uri(app.Home)));
         app.StartPortal("--release", "1.0.0", file);
         Assert.Null(await Updater.Check(new Uri(app.Home)));
         app.StartPortal();

@@ -21,7 +21,7 @@ internal static class Updater
 
     public static string Current { get; } = typeof(Updater).Assembly.GetName().Version!.ToString(3);
 
-    /// <summary>La version publiée si elle est plus récente ; null sinon, ou en cas d'erreur.</summary>
+    /// <summary>La version publiée si elle est plus récente et se télécharge sur le portail ; null sinon, ou en cas d'erreur.</summary>
     public static async Task<Release?> Check(Uri home)
     {
         try
@@ -29,7 +29,8 @@ internal static class Updater
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
             using var doc = JsonDocument.Parse(await http.GetStringAsync(new Uri(home, "/api/desktop/version")));
             var rel = new Release(doc.RootElement.GetProperty("version").GetString()!, doc.RootElement.GetProperty("url").GetString()!);
-            return Version.Parse(rel.Version) > Version.Parse(Current) ? rel : null;
+            return Version.Parse(rel.Version) > Version.Parse(Current)
+                && new Uri(home, rel.Url).GetLeftPart(UriPartial.Authority) == home.GetLeftPart(UriPartial.Authority) ? rel : null;
         }
         catch (Exception) { return null; }
     }
