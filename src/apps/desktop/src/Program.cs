@@ -40,10 +40,7 @@ static class Program {
 
       Updater.Cleanup();
 
-      ToastNotificationManagerCompat.OnActivated += e => {
-        var toastArgs = ToastArguments.Parse( e.Argument );
-        Window?.OnToast( toastArgs );
-      };
+      ToastNotificationManagerCompat.OnActivated += e => Window?.OnToast( ToastArguments.Parse( e.Argument ) );
 
       // Demarrage cache : parametre --hidden (entree Run de Windows) ou activation par un toast.
       bool hidden = args.Any( a => a.Equals( "--hidden", StringComparison.OrdinalIgnoreCase ) ) ||
