@@ -328,7 +328,7 @@ h1{font-size:22px;margin:0 0 8px}p{margin:0 0 6px;color:#5a5b5d}footer{position:
         quitting = true;
         tray.Visible = false;
         Close();
-        System.Windows.Forms.Application.Exit();
+        Application.Exit();
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
