@@ -12,12 +12,16 @@ namespace Privaria.Desktop.Tests;
 /// <summary>Le portail stand-in et PRIVARIA, lancés comme un utilisateur les lance ; les tests regardent par les fenêtres.</summary>
 public sealed class App : IDisposable
 {
-    public readonly int Port = ((Func<TcpListener, int>)(l => { l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }))(new(IPAddress.Loopback, 0));
+    public readonly int Port;
     private Process? portal;
     private Thread? ui;
 
     public App()
     {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        Port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
         // Rien ne sort de la machine : https (l'adresse de production) va vers un port local fermé, http vers le portail stand-in.
         Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:9");
         Environment.SetEnvironmentVariable("http_proxy", Home);
